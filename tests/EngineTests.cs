@@ -92,6 +92,9 @@ public class EngineTests : IDisposable {
         Assert.False(E(A("poke", "ar.txt", "f.bin", "0"), A("copy", "ar.txt", "b.txt")).Install(game));
         Assert.False(File.Exists(P("a.txt")) || File.Exists(P("b.txt")));
         Assert.Equal(Bytes(5), File.ReadAllBytes(P("f.bin")));
+        // A sidecar left behind does not let a file shorter than the original size be padded.
+        File.WriteAllText(P("f.bin.arabic_len"), "100");
+        Assert.False(E(A("append", "ar.txt", "f.bin", "100")).Install(game)); Assert.Equal(Bytes(5), File.ReadAllBytes(P("f.bin")));
     }
 
     [Fact]
